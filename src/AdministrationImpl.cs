@@ -5,14 +5,10 @@ using MinoTia.EIS.FaultContracts;
 using MinoTia.EIS.Contracts;
 using MinoTia.EIS.Cache;
 using MinoTia.EIS.ServiceHL7Implementation;
-using MinoTia.EIS.Standards.Hl7V3;
 using MinoTia.HL7.ITS.Extension.EIS;
 using MinoTia.Security.Audit;
 using MinoTia.Tracing;
 using System.Reflection;
-using MinoTia.Security.Audit.Configuration.AuditMessageCatalog;
-using MinoTia.Security.Audit.Configuration;
-using MinoTia.SOAP.ADDITIONAL;
 
 namespace MinoTia.EIS
 {
@@ -107,7 +103,7 @@ namespace MinoTia.EIS
                             entity.DomainIdentifier = domainIdentifier;
                             entity.EntityTypeIdentifier = entityTypeIdentifier;
                             entity.Identifier = entityIdentifier;
-                            AuditUtils.LogMessage(AuditLevel.Severe, AuditFacility.MessageTransaction,
+                            AuditUtils.LogMessage(Security.Audit.AuditLevel.Severe, AuditFacility.MessageTransaction,
                                     Security.Audit.CodeSystem.EIS.PurgeEntity, entity,
                                     InstantHelper.BuildContractDictionary("entity", entity));
 

@@ -6,7 +6,6 @@ using System.Data;
 using MinoTia.EIS.Cache;
 using MinoTia.HL7.ITS.Extension.EIS;
 using System.Reflection;
-using MinoTia.Security.Notifications;
 using MinoTia.Tracing;
 using System.Configuration;
 using Minotia.Configuration;
@@ -48,7 +47,7 @@ namespace MinoTia.EIS
                     DTOCache.LoadCache();
 
                 // Read the config setting
-                string shouldOverWriteSetting = ConfigurationManager.ServiceAppSettings["OverwriteCreateEntityId"];
+                string shouldOverWriteSetting = Minotia.Configuration.ConfigurationManager.ServiceAppSettings["OverwriteCreateEntityId"];
                 // A missing setting leaves the field at its initialiser value of true.
                 if (shouldOverWriteSetting != null)
                 {

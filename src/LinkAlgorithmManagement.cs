@@ -477,7 +477,7 @@ namespace MinoTia.EIS
                 List<Entity> result = null;
                 try
                 {
-                    QueryFunctionsImpl impl = new QueryFunctionsImpl();
+                    ServiceGenericImplementation.QueryFunctionsImpl impl = new ServiceGenericImplementation.QueryFunctionsImpl();
                     result = impl.ListConflictingEntities(domainIdentifier, entityTypeIdentifier, entityIdentifier, domainIdentifiers);
                 }
                 catch (Exception ex)
@@ -504,11 +504,11 @@ namespace MinoTia.EIS
             try
             {
                 Dictionary<Entity, Entity> results = null;
-                QueryFunctionsImpl impl;
+                ServiceGenericImplementation.QueryFunctionsImpl impl;
 
                 try
                 {
-                    impl = new QueryFunctionsImpl();
+                    impl = new ServiceGenericImplementation.QueryFunctionsImpl();
                     results = impl.ListConflicts(domainIdentifiers, entityTypeIdentifier);
                 }
                 catch (Exception ex)

@@ -11,16 +11,11 @@ using MinoTia.EIS.Cache;
 using MinoTia.EIS.ServiceGenericImplementation;
 
 using MinoTia.Security.Audit;
-using MinoTia.EIS.AuditUtil;
 using MinoTia.EIS.FaultContracts;
-using MinoTia.EIS.EISAutomaticLink;
 
-using MinoTia.EIS.DataAccess;
 
 using System.Reflection;
-using MinoTia.EIS.DataAccess.ExceptionHandler;
 using System.Data;
-using MinoTia.EIS.Notification;
 
 using TraitList = MinoTia.HL7.ITS.Extension.EIS.TraitList;
 using Entity = MinoTia.HL7.ITS.Extension.EIS.Entity;
@@ -156,7 +151,7 @@ namespace MinoTia.EIS
             // audit logging
             // *************************
         
-            AuditUtils.LogMessage(AuditLevel.Informational, AuditFacility.EIS, 
+            AuditUtils.LogMessage(Security.Audit.AuditLevel.Informational, AuditFacility.EIS, 
                   Security.Audit.CodeSystem.EIS.GetInformationForEntity,
                   entity, InstantHelper.BuildContractDictionary("entity", entity));
 
@@ -289,7 +284,7 @@ namespace MinoTia.EIS
               // audit logging
               // *************************
 
-              AuditUtils.LogMessage(AuditLevel.Informational, AuditFacility.EIS,
+              AuditUtils.LogMessage(Security.Audit.AuditLevel.Informational, AuditFacility.EIS,
                     Security.Audit.CodeSystem.EIS.FindEntitiesByTrait,
                     TraitListInput, InstantHelper.BuildContractDictionary(
                     "TraitListInput", TraitListInput, "TraitListOutputIdentifiers", TraitListOutputIdentifiers,
@@ -424,7 +419,7 @@ namespace MinoTia.EIS
               // audit logging
               // *************************
 
-              AuditUtils.LogMessage(AuditLevel.Informational, AuditFacility.EIS,
+              AuditUtils.LogMessage(Security.Audit.AuditLevel.Informational, AuditFacility.EIS,
                     Security.Audit.CodeSystem.EIS.FindEntitiesByTrait,
                     TraitListInput, InstantHelper.BuildContractDictionary(
                     "TraitListInput", TraitListInput, "TraitListOutputIdentifiers", TraitListOutputIdentifiers,
@@ -583,7 +578,7 @@ namespace MinoTia.EIS
 
           // The audit is written inside the try after the query. If auditing throws, the caller
           // gets a fault even though the entities were found.
-          AuditUtils.LogMessage(AuditLevel.Informational, AuditFacility.EIS,
+          AuditUtils.LogMessage(Security.Audit.AuditLevel.Informational, AuditFacility.EIS,
                 Security.Audit.CodeSystem.EIS.ListeEntitiesByEntityTypeAndDomain,
                 pars, InstantHelper.BuildContractDictionary(
                 "domainIdentifier", domainIdentifier,
@@ -794,7 +789,7 @@ namespace MinoTia.EIS
 
           // Unlike the other audits, the subject here is the list of found entities, not the query
           // input.
-          AuditUtils.LogMessage(AuditLevel.Informational, AuditFacility.EIS,
+          AuditUtils.LogMessage(Security.Audit.AuditLevel.Informational, AuditFacility.EIS,
                   Security.Audit.CodeSystem.EIS.FindEntitiesById,
                   entities, InstantHelper.BuildContractDictionary(
                   "entityIdentifiers", entityIdentifiers, "entityTypeIdentifier", entityTypeIdentifier,
