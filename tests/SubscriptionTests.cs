@@ -76,6 +76,7 @@ namespace MinoTia.EIS.Tests
         [Fact]
         public void EachChangeDeliversOneMessage()
         {
+            subscriptions.Add(Eis.Subscriber.Subscribe("http://localhost:8092/nobody/", null, null, null));
             Assert.True(Guid.TryParse(Subscribe(null, type), out Guid subscription));
             HL7.ITS.Extension.EIS.Entity entity = Eis.Entity("DOMAIN-A", type, "GivenName", "Ed");
 
@@ -84,6 +85,7 @@ namespace MinoTia.EIS.Tests
             Eis.Entities.UpdateTraitValues(entity);
             Eis.Entities.UpdateTraitValues(entity);
             Eis.Entities.InactivateEntity("DOMAIN-A", type, entity.Identifier);
+            Eis.Entities.ActivateEntity("DOMAIN-A", type, entity.Identifier);
             Eis.Entities.ActivateEntity("DOMAIN-A", type, entity.Identifier);
             Eis.Administration.PurgeEntity("DOMAIN-A", type, entity.Identifier);
 
