@@ -112,10 +112,13 @@ namespace MinoTia.EIS.FaultContracts
         public int LinkTraitIdentifier { get; set; }
     }
 
+    /// <summary>
+    /// A fault about the match function of the given name.
+    /// </summary>
     [DataContract(Namespace = "urn://EISDataContracts")]
-    public class FunctionForMatchUnknown
+    public class FunctionForMatchFault
     {
-        public FunctionForMatchUnknown(string message, string functionName)
+        public FunctionForMatchFault(string message, string functionName)
         {
             Message = message;
             FunctionName = functionName;
@@ -129,51 +132,35 @@ namespace MinoTia.EIS.FaultContracts
     }
 
     [DataContract(Namespace = "urn://EISDataContracts")]
-    public class FunctionForMatchDoesNotExists
+    public class FunctionForMatchUnknown : FunctionForMatchFault
     {
-        public FunctionForMatchDoesNotExists(string message, string functionName)
+        public FunctionForMatchUnknown(string message, string functionName) : base(message, functionName)
         {
-            Message = message;
-            FunctionName = functionName;
         }
-
-        [DataMember]
-        public string Message { get; set; }
-
-        [DataMember]
-        public string FunctionName { get; set; }
     }
 
     [DataContract(Namespace = "urn://EISDataContracts")]
-    public class FunctionForMatchAlreadyExists
+    public class FunctionForMatchDoesNotExists : FunctionForMatchFault
     {
-        public FunctionForMatchAlreadyExists(string message, string functionName)
+        public FunctionForMatchDoesNotExists(string message, string functionName) : base(message, functionName)
         {
-            Message = message;
-            FunctionName = functionName;
         }
-
-        [DataMember]
-        public string Message { get; set; }
-
-        [DataMember]
-        public string FunctionName { get; set; }
     }
 
     [DataContract(Namespace = "urn://EISDataContracts")]
-    public class FunctionForMatchIsInUseByLinkAlgorithm
+    public class FunctionForMatchAlreadyExists : FunctionForMatchFault
     {
-        public FunctionForMatchIsInUseByLinkAlgorithm(string message, string functionName)
+        public FunctionForMatchAlreadyExists(string message, string functionName) : base(message, functionName)
         {
-            Message = message;
-            FunctionName = functionName;
         }
+    }
 
-        [DataMember]
-        public string Message { get; set; }
-
-        [DataMember]
-        public string FunctionName { get; set; }
+    [DataContract(Namespace = "urn://EISDataContracts")]
+    public class FunctionForMatchIsInUseByLinkAlgorithm : FunctionForMatchFault
+    {
+        public FunctionForMatchIsInUseByLinkAlgorithm(string message, string functionName) : base(message, functionName)
+        {
+        }
     }
 
     /// <summary>
