@@ -60,7 +60,7 @@ namespace MinoTia.WSEventing
         public UnsubscribeResponse Unsubscribe(UnsubscribeRequest request)
         {
             SubscribeRequest removed;
-            if (request.Identifier.Value == null || !Subscriptions.TryRemove(request.Identifier.Value, out removed))
+            if (!Subscriptions.TryRemove(request.Identifier.Value, out removed))
                 throw new FaultException("The subscription " + request.Identifier.Value + " does not exist");
             return new UnsubscribeResponse();
         }
