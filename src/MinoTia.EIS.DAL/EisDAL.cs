@@ -38,20 +38,14 @@ namespace MinoTia.EIS.DAL
             DataTable parameterTable = parameters.Tables["PARAMETERS"];
             using (NpgsqlConnection connection = Open())
             {
+                List<DataColumn> filter = parameterTable == null || parameterTable.Rows.Count == 0 ? new List<DataColumn>() :
+                    parameterTable.Columns.Cast<DataColumn>().Where(column => !parameterTable.Rows[0].IsNull(column)).ToList();
+                object[] namesAndValues = filter.SelectMany(column => new object[] { column.ColumnName, parameterTable.Rows[0][column] }).ToArray();
                 foreach (DataTable table in result.Tables)
                 {
-                    NpgsqlCommand command = new NpgsqlCommand("", connection);
-                    List<string> conditions = new List<string>();
-                    if (parameterTable != null && parameterTable.Rows.Count > 0)
-                        foreach (DataColumn column in parameterTable.Columns)
-                            if (!parameterTable.Rows[0].IsNull(column))
-                            {
-                                conditions.Add(column.ColumnName + " = @" + column.ColumnName);
-                                command.Parameters.AddWithValue(column.ColumnName, parameterTable.Rows[0][column]);
-                            }
-                    command.CommandText = "SELECT * FROM " + table.TableName +
-                        (conditions.Count > 0 ? " WHERE " + String.Join(" AND ", conditions) : "") + " ORDER BY 1";
-                    new NpgsqlDataAdapter(command).Fill(table);
+                    string sql = "SELECT * FROM " + table.TableName +
+                        (filter.Count > 0 ? " WHERE " + String.Join(" AND ", filter.Select(column => column.ColumnName + " = @" + column.ColumnName)) : "") + " ORDER BY 1";
+                    new NpgsqlDataAdapter(Command(connection, sql, namesAndValues)).Fill(table);
                 }
             }
             return result;
@@ -95,7 +89,7 @@ namespace MinoTia.EIS.DAL
                         }
                         foreach (DataColumn column in columns)
                             command.Parameters.AddWithValue(column.ColumnName, row[column]);
-                        int affected = 0;
+                        int affected;
                         using (NpgsqlDataReader reader = command.ExecuteReader())
                         {
                             if (row.RowState == DataRowState.Added && reader.Read())
