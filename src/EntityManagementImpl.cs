@@ -123,6 +123,7 @@ namespace MinoTia.EIS
                     if (String.IsNullOrEmpty(entity.Identifier))
                         entity.Identifier = Guid.NewGuid().ToString();
                 }
+                ret = entity.Identifier;
                 #endregion
 
                 // Create a timestamp

@@ -110,7 +110,7 @@ namespace MinoTia.EIS.Tests
             Entity entity = Eis.Entity("DOMAIN-A", type, "FamilyName", family);
             Eis.Entities.CreateEntity(entity);
 
-            Assert.Null(Eis.Entities.CreateEntity(entity));
+            Assert.Equal(entity.Identifier, Eis.Entities.CreateEntity(entity));
             Eis.Entities.UpdateTraitValues(entity);
             Eis.Entities.ActivateEntity("DOMAIN-A", type, entity.Identifier);
             entity.TraitList[0].Value = "other";
