@@ -578,12 +578,12 @@ namespace MinoTia.EIS
 
                                 foreach (Entity dbE in entityList)
                                 {
-                                    // Each side is matched by Identifier alone, and the domain and
-                                    // type filter comes from the outer loops. An entity that
+                                    // Each side is matched by domain, type and Identifier, since
+                                    // the same identifier may stand in another domain. An entity that
                                     // FindEntitiesById does not return keeps whatever TraitList it
                                     // already had.
-                                    if (dbE.Identifier == e.Identifier) e.TraitList = dbE.TraitList;
-                                    if (dbE.Identifier == results[e].Identifier) results[e].TraitList = dbE.TraitList;
+                                    if (dbE.Identifier == e.Identifier && dbE.DomainIdentifier == e.DomainIdentifier && dbE.EntityTypeIdentifier == e.EntityTypeIdentifier) e.TraitList = dbE.TraitList;
+                                    if (dbE.Identifier == results[e].Identifier && dbE.DomainIdentifier == results[e].DomainIdentifier && dbE.EntityTypeIdentifier == results[e].EntityTypeIdentifier) results[e].TraitList = dbE.TraitList;
                                 }
                             }
                         }

@@ -87,7 +87,9 @@ namespace MinoTia.EIS.Tests
             string first = Create("DOMAIN-A", "FamilyName", family, "BirthDate", "2000-01-01", "UID", "1.2:5");
 
             string linked = Create("DOMAIN-B", "FamilyName", family, "BirthDate", "2000-01-01", "UID", "1.2:6");
-            string conflicting = Create("DOMAIN-B", "FamilyName", family, "BirthDate", "1999-01-01", "UID", "1.2:5", "GivenName", "Cy");
+            Entity sameIdentifier = Eis.Entity("DOMAIN-B", type, "FamilyName", family, "BirthDate", "1999-01-01", "UID", "1.2:5", "GivenName", "Cy");
+            sameIdentifier.Identifier = first;
+            string conflicting = Eis.Entities.CreateEntity(sameIdentifier);
 
             Assert.Equal(new[] { linked }, Linked("DOMAIN-A", first));
             Assert.Equal(new[] { conflicting }, Conflicting("DOMAIN-A", first));
