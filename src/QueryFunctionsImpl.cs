@@ -234,7 +234,7 @@ namespace MinoTia.EIS
 
         // check for correct entity type list
         DataRow[] rows = null;
-        if (EntityTypeIdentifiers != null)
+        if (EntityTypeIdentifiers != null && EntityTypeIdentifiers.Count > 0)
         {
           // Every listed entity type must exist. After the loop, rows holds only the match for the
           // last identifier, and that row alone decides the standard below.
@@ -248,8 +248,8 @@ namespace MinoTia.EIS
         }
         else // Entity Types were not specified, so use all
         {
-          // A null type list means all entity types. Dispatch then uses the first row of the
-          // unfiltered table, so its classifier stands for every type.
+          // A null type list means all entity types, an empty one none. Dispatch then uses the
+          // first row of the unfiltered table, so its classifier stands for every type.
           rows = DTOCache.EntityTypeDS.ENTITY_TYPE.Select();
         }
 
@@ -373,7 +373,7 @@ namespace MinoTia.EIS
 
         // check for correct entity type list
         DataRow[] rows = null;
-        if (EntityTypeIdentifiers != null)
+        if (EntityTypeIdentifiers != null && EntityTypeIdentifiers.Count > 0)
         {
           foreach (string identifier in EntityTypeIdentifiers)
           {

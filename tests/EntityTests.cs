@@ -35,6 +35,7 @@ namespace MinoTia.EIS.Tests
             Assert.Equal("UID=1.2:7", Eis.Traits(Eis.Queries.FindEntitiesById(new List<string> { entity.Identifier }, type, "DOMAIN-A", new List<string> { "UID" }).Single()));
             Assert.Equal(entity.Identifier, Eis.Queries.ListEntitiesByEntityTypeAndDomain(null, type, new List<string>(), null).Single().Identifier);
             Assert.Empty(Find(null, new List<string> { "DOMAIN-B" }));
+            Assert.Empty(Eis.Queries.FindEntitiesByTrait(Eis.Entity(null, null, "FamilyName", family).TraitList, null, null, new List<string>()));
             Assert.Contains(AuditListener.Lines, line => line.Contains("AUDIT Info EIS CreateEntity") && line.Contains(entity.Identifier));
         }
 
@@ -90,6 +91,7 @@ namespace MinoTia.EIS.Tests
             } while (page.Count > 0);
 
             Assert.Equal(new[] { 4, 1, 0 }, pages);
+            Assert.Empty(Eis.Queries.FindEntitiesByTraitWithPaging(Eis.Entity(null, null, "FamilyName", family).TraitList, null, null, new List<string>(), null, 2, out indexes));
             Assert.Equal(all, seen.OrderBy(s => s, StringComparer.Ordinal));
         }
 
