@@ -142,7 +142,7 @@ namespace MinoTia.EIS
                             ServiceHL7Implementation.EntityManagementImpl serviceHL7Impl = new ServiceHL7Implementation.EntityManagementImpl();
                             serviceHL7Impl.CreateEntity(entity, timestamp, methodeCallIdentifier);
                             AuditUtils.LogMessage(Security.Audit.AuditLevel.Info, Security.Audit.AuditFacility.EIS, Security.Audit.CodeSystem.EIS.CreateEntity,
-                               entity, Security.Audit.InstantHelper.BuildContractDictionary(new object[] { "entity", entity }));
+                               entity, Security.Audit.InstantHelper.BuildContractDictionary("entity", entity));
                             break;
 
                         default:
@@ -210,7 +210,7 @@ namespace MinoTia.EIS
                     entity.EntityTypeIdentifier = entityTypeIdentifier;
                     entity.Identifier = entityIdentifier;
                     AuditUtils.LogMessage(Security.Audit.AuditLevel.Info, Security.Audit.AuditFacility.EIS, Security.Audit.CodeSystem.EIS.InactivateEntity,
-                                   entity, Security.Audit.InstantHelper.BuildContractDictionary(new object[] { "entity", entity }));
+                                   entity, Security.Audit.InstantHelper.BuildContractDictionary("entity", entity));
                 }
                 catch (FaultException<NoNotification> noNotificationException)
                 {
@@ -265,7 +265,7 @@ namespace MinoTia.EIS
                     // Unlike InactivateEntity, this audit records the three identifiers as
                     // separate contract entries rather than the entity object.
                     AuditUtils.LogMessage(Security.Audit.AuditLevel.Info, Security.Audit.AuditFacility.EIS, Security.Audit.CodeSystem.EIS.ActivateEntity,
-                                   entity, Security.Audit.InstantHelper.BuildContractDictionary(new object[] { "domainIdentifier", domainIdentifier, "entityTypeIdentifier", entityTypeIdentifier, "entityIdentifier", entityIdentifier }));
+                                   entity, Security.Audit.InstantHelper.BuildContractDictionary("domainIdentifier", domainIdentifier, "entityTypeIdentifier", entityTypeIdentifier, "entityIdentifier", entityIdentifier));
                 }
                 catch (FaultException<NoNotification> noNotificationException)
                 {
@@ -507,7 +507,7 @@ namespace MinoTia.EIS
                             ServiceHL7Implementation.EntityManagementImpl serviceHL7Impl = new ServiceHL7Implementation.EntityManagementImpl();
                             serviceHL7Impl.UpdateTraitValues(entity, timestamp, methodeCallIdentifier);
                             AuditUtils.LogMessage(Security.Audit.AuditLevel.Info, Security.Audit.AuditFacility.EIS, Security.Audit.CodeSystem.EIS.UpdateTraitValues,
-                                 entity, Security.Audit.InstantHelper.BuildContractDictionary(new object[] { "entity", entity }));
+                                 entity, Security.Audit.InstantHelper.BuildContractDictionary("entity", entity));
                             break;
 
                         default:
