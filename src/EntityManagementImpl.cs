@@ -151,7 +151,7 @@ namespace MinoTia.EIS
 
                     }
                 }
-                catch (FaultException<NoNotification> noNotificationException)
+                catch (FaultException<NoNotification>)
                 {
                     // Return the create but don't send a notification
                     return ret;
@@ -212,7 +212,7 @@ namespace MinoTia.EIS
                     AuditUtils.LogMessage(Security.Audit.AuditLevel.Info, Security.Audit.AuditFacility.EIS, Security.Audit.CodeSystem.EIS.InactivateEntity,
                                    entity, Security.Audit.InstantHelper.BuildContractDictionary("entity", entity));
                 }
-                catch (FaultException<NoNotification> noNotificationException)
+                catch (FaultException<NoNotification>)
                 {
                     // End  with faultCode = success and no notification
                     return;
@@ -267,7 +267,7 @@ namespace MinoTia.EIS
                     AuditUtils.LogMessage(Security.Audit.AuditLevel.Info, Security.Audit.AuditFacility.EIS, Security.Audit.CodeSystem.EIS.ActivateEntity,
                                    entity, Security.Audit.InstantHelper.BuildContractDictionary("domainIdentifier", domainIdentifier, "entityTypeIdentifier", entityTypeIdentifier, "entityIdentifier", entityIdentifier));
                 }
-                catch (FaultException<NoNotification> noNotificationException)
+                catch (FaultException<NoNotification>)
                 {
                     // End  with faultCode = success and no notification
                     return;
@@ -517,7 +517,7 @@ namespace MinoTia.EIS
                     }
 
                 }
-                catch (FaultException<NoNotification> noNotificationException)
+                catch (FaultException<NoNotification>)
                 {
                     // End without Notification with faultCode = success
                     return;
