@@ -55,8 +55,7 @@ namespace MinoTia.EIS
                     // flag must be reset to true here. Otherwise a mistyped value such as "yes"
                     // would turn overwriting off. TryParse accepts "true" or "false" in any case,
                     // with surrounding whitespace.
-                    bool tryBool = Boolean.TryParse(shouldOverWriteSetting, out overwriteCreateEntityId);
-                    if (!tryBool)
+                    if (!Boolean.TryParse(shouldOverWriteSetting, out overwriteCreateEntityId))
                         overwriteCreateEntityId = true;
                 }
             }

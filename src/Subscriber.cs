@@ -60,8 +60,7 @@ namespace MinoTia.EIS
                     // TryParse sets daysToExpiration to 0 on failure, so the default has to be
                     // restored below. A parsed zero or negative value is kept and yields
                     // subscriptions that already expired.
-                    bool isOk = Int32.TryParse(daysToExpirationS, out daysToExpiration);
-                    if (!isOk)//bad input
+                    if (!Int32.TryParse(daysToExpirationS, out daysToExpiration))//bad input
                         daysToExpiration = 365 * 20; //20 years by default
                 }
             }
@@ -95,8 +94,7 @@ namespace MinoTia.EIS
                 request.Delivery.DeliveryMode = "http://schemas.xmlsoap.org/ws/2004/08/eventing/DeliveryModes/Push";//subscriber to this service sets the service to push the responses to its endpointAddress
                 // A null or non-absolute endpointAddress throws here, before anything is
                 // registered with the manager.
-                EndpointAddress x = new EndpointAddress(new Uri(endpointAddress));
-                request.Delivery.NotifyTo = x;
+                request.Delivery.NotifyTo = new EndpointAddress(new Uri(endpointAddress));
 
                 // The service ignores any Expires the client might want; every subscription lasts
                 // daysToExpiration days from local now, e.g. 30 in config gives now + 30 days.
@@ -155,7 +153,7 @@ namespace MinoTia.EIS
                
                 UnsubscribeRequest request = new UnsubscribeRequest(new Identifier(subscriptionIdentifier));
                 
-                UnsubscribeResponse res = manager.Unsubscribe(request);
+                manager.Unsubscribe(request);
                
             }
             finally
