@@ -261,18 +261,18 @@ namespace MinoTia.EIS
                     if (traits.LINK_ALGORITHM.Rows.Count > 0)
                     {
                         resultList = new List<LinkTrait>();
-                        LinkTrait singleList;
+                        LinkTrait linkTrait;
                         foreach (LinkAlgorithmDTO.LinkAlgorithmTrait.LINK_ALGORITHMRow row in traits.LINK_ALGORITHM.Rows)
                         {
-                            singleList = new LinkTrait();
-                            singleList.LinkTraitIdentifier = row.PK_LINK_TRAIT;
-                            singleList.TraitIdentifier = row.TRAIT_IDENTIFIER;
-                            singleList.Detail = row.DETAIL;
-                            singleList.Match = row.MATCH;
-                            singleList.EntityTypeIdentifier = row.ENTITY_TYPE_IDENTIFIER;
-                            singleList.LinkType = row.ENTITY_LINK_TYPE;
-                            singleList.ConditionOperator = row.OPERATOR;
-                            resultList.Add(singleList);
+                            linkTrait = new LinkTrait();
+                            linkTrait.LinkTraitIdentifier = row.PK_LINK_TRAIT;
+                            linkTrait.TraitIdentifier = row.TRAIT_IDENTIFIER;
+                            linkTrait.Detail = row.DETAIL;
+                            linkTrait.Match = row.MATCH;
+                            linkTrait.EntityTypeIdentifier = row.ENTITY_TYPE_IDENTIFIER;
+                            linkTrait.LinkType = row.ENTITY_LINK_TYPE;
+                            linkTrait.ConditionOperator = row.OPERATOR;
+                            resultList.Add(linkTrait);
                         }
                     }
                 }
@@ -291,7 +291,7 @@ namespace MinoTia.EIS
             if (IWTrace.IsEntryEnabled) IWTrace.Entry(System.Reflection.MethodBase.GetCurrentMethod(), startDateTime);
             try
             {
-                LinkTrait singleList = null;
+                LinkTrait linkTrait = null;
                 LinkAlgorithmDTO.LinkAlgorithmTrait table = null;
                 LinkAlgorithmDTO.ParametersLinkAlgorithm parameters = new LinkAlgorithmDTO.ParametersLinkAlgorithm();
                 // A single parameter row carrying PK_LINK_TRAIT narrows the query to one trait.
@@ -327,19 +327,19 @@ namespace MinoTia.EIS
                         // Only the first row is read, so PK_LINK_TRAIT is expected to match at
                         // most one trait.
                         MinoTia.EIS.DTOGenericService.LinkAlgorithmManagement.LinkAlgorithmTrait.LINK_ALGORITHMRow row = (MinoTia.EIS.DTOGenericService.LinkAlgorithmManagement.LinkAlgorithmTrait.LINK_ALGORITHMRow)table.LINK_ALGORITHM.Rows[0];
-                        singleList = new LinkTrait();
-                        singleList.LinkTraitIdentifier = row.PK_LINK_TRAIT;
-                        singleList.TraitIdentifier = row.TRAIT_IDENTIFIER;
-                        singleList.Detail = row.DETAIL;
-                        singleList.Match = row.MATCH;
-                        singleList.EntityTypeIdentifier = row.ENTITY_TYPE_IDENTIFIER;
-                        singleList.LinkType = row.ENTITY_LINK_TYPE;
-                        singleList.ConditionOperator = row.OPERATOR;
+                        linkTrait = new LinkTrait();
+                        linkTrait.LinkTraitIdentifier = row.PK_LINK_TRAIT;
+                        linkTrait.TraitIdentifier = row.TRAIT_IDENTIFIER;
+                        linkTrait.Detail = row.DETAIL;
+                        linkTrait.Match = row.MATCH;
+                        linkTrait.EntityTypeIdentifier = row.ENTITY_TYPE_IDENTIFIER;
+                        linkTrait.LinkType = row.ENTITY_LINK_TYPE;
+                        linkTrait.ConditionOperator = row.OPERATOR;
                     }
 
                 // This returns null when the query yields no row and the database has not raised
                 // LINK_TRAIT_DOES_NOT_EXISTS.
-                return singleList;
+                return linkTrait;
             }
             finally
             {
