@@ -326,7 +326,7 @@ namespace MinoTia.EIS
                     {
                         // Only the first row is read, so PK_LINK_TRAIT is expected to match at
                         // most one trait.
-                        MinoTia.EIS.DTOGenericService.LinkAlgorithmManagement.LinkAlgorithmTrait.LINK_ALGORITHMRow row = (MinoTia.EIS.DTOGenericService.LinkAlgorithmManagement.LinkAlgorithmTrait.LINK_ALGORITHMRow)table.LINK_ALGORITHM.Rows[0];
+                        LinkAlgorithmDTO.LinkAlgorithmTrait.LINK_ALGORITHMRow row = (LinkAlgorithmDTO.LinkAlgorithmTrait.LINK_ALGORITHMRow)table.LINK_ALGORITHM.Rows[0];
                         linkTrait = new LinkTrait();
                         linkTrait.LinkTraitIdentifier = row.PK_LINK_TRAIT;
                         linkTrait.TraitIdentifier = row.TRAIT_IDENTIFIER;
