@@ -523,12 +523,11 @@ namespace MinoTia.EIS
                 Dictionary<string, Dictionary<string, List<string>>> entitiesByDomainAndType = new Dictionary<string, Dictionary<string, List<string>>>();
 
                 #region "Find needed traits"
-                foreach (Entity ent in results.Keys)
+                foreach (Entity e in results.Keys)
                 {
-                    Entity e = ent;
                     // Both the key entity and its conflicting partner are collected, so that every
                     // entity in a pair gets its traits looked up.
-                    foreach (Entity s in new Entity[2] { e, results[e] })
+                    foreach (Entity s in new Entity[] { e, results[e] })
                     {
                         if (!entitiesByDomainAndType.ContainsKey(s.DomainIdentifier)) entitiesByDomainAndType.Add(s.DomainIdentifier, new Dictionary<string, List<string>>());
                         if (!entitiesByDomainAndType[s.DomainIdentifier].ContainsKey(s.EntityTypeIdentifier)) entitiesByDomainAndType[s.DomainIdentifier].Add(s.EntityTypeIdentifier, new List<string>());
@@ -568,9 +567,8 @@ namespace MinoTia.EIS
                             entityList = queryFunctions.FindEntitiesById(entitiesByDomainAndType[domainIdentifier][type], type, domainIdentifier, traits);
 
                             ///Complete traitlists for each entity in the results it might be that one of the entities is NOT included in the subsequent call
-                            foreach (Entity s in results.Keys)
+                            foreach (Entity e in results.Keys)
                             {
-                                Entity e = s;
                                 // A pair is only touched when at least one side lives in the
                                 // domain just queried. The other side may belong to a different
                                 // domain and is filled in on that domain's pass.
